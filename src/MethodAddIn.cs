@@ -122,11 +122,11 @@ namespace Dynamicweb.Scheduling.MethodAddIn
                 // The bare name is treated as a path relative to the current directory; if that
                 // fails the name is resolved as an assembly identity, and that call's exception
                 // escapes to the caller.
-                return Assembly.LoadFrom(assemblyName);
+                return System.Reflection.Assembly.LoadFrom(assemblyName);
             }
             catch
             {
-                return Assembly.Load(assemblyName);
+                return System.Reflection.Assembly.Load(assemblyName);
             }
         }
 
@@ -183,7 +183,7 @@ namespace Dynamicweb.Scheduling.MethodAddIn
             bool result = false;
             SetupLogging();
             
-            Assembly selfAssembly = Assembly.GetExecutingAssembly();
+            Assembly selfAssembly = System.Reflection.Assembly.GetExecutingAssembly();
             Assembly assembly;
             // Compared case-insensitively with the file name as listed, so a selection of this
             // add-in's own DLL uses the already loaded assembly instead of loading it again.
