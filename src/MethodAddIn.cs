@@ -96,9 +96,10 @@ namespace Dynamicweb.Scheduling.MethodAddIn
 			Assembly assembly = LoadAssembly(assemblyName);
 			if (assembly != null)
 			{
-				// Namespaces come from the same public, non-generic, non-abstract classes; a type
-				// in the global namespace adds a null entry.
-				var types = assembly.GetTypes().Where(t => t.IsClass && t.IsPublic && !t.IsGenericType && !t.IsAbstract);
+				// Namespaces come from the same class filter that GetClasses uses, static classes included;
+				// a type in the global namespace adds a null entry.
+				var types = assembly.GetTypes().Where(t => t.IsClass && t.IsPublic && !t.IsGenericType &&
+															(!t.IsAbstract || (t.IsAbstract && t.IsSealed)));
 				foreach (var t in types)
 				{
 					if (!namespaceOptions.Contains(t.Namespace))
