@@ -31,8 +31,9 @@ namespace Dynamicweb.Scheduling.MethodAddIn.Tests
 
             addIn.Assembly = TestAssembly;
             Assert.Empty(addIn.GetOptions("Class"));
-            Assert.Contains("Samples.Shop", Keys(addIn.GetOptions("Namespace")));
-            Assert.Contains("Samples.Tools", Keys(addIn.GetOptions("Namespace")));
+            string[] namespaces = Keys(addIn.GetOptions("Namespace"));
+            Assert.Contains("Samples.Shop", namespaces);
+            Assert.Contains("Samples.Tools", namespaces);
 
             addIn.Namespace = "Samples.Shop";
             Assert.Empty(addIn.GetOptions("Method"));
