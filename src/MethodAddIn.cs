@@ -97,12 +97,12 @@ namespace Dynamicweb.Scheduling.MethodAddIn
 			if (assembly != null)
 			{
 				// Namespaces come from the same class filter that GetClasses uses, static classes included;
-				// a type in the global namespace adds a null entry.
+				// the global namespace is left out, as a null key can't be an option.
 				var types = assembly.GetTypes().Where(t => t.IsClass && t.IsPublic && !t.IsGenericType &&
 															(!t.IsAbstract || (t.IsAbstract && t.IsSealed)));
 				foreach (var t in types)
 				{
-					if (!namespaceOptions.Contains(t.Namespace))
+					if (t.Namespace != null && !namespaceOptions.Contains(t.Namespace))
 						namespaceOptions.Add(t.Namespace);
 				}
 			}

@@ -1,6 +1,11 @@
 // Test data: the classes that the tests choose in the Namespace, Class and Method lists.
 using System;
 
+// A public class in the global namespace, which the Namespace list leaves out.
+public class Unnamed
+{
+}
+
 namespace Samples.Shop
 {
     public class Greeter
