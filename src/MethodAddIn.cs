@@ -218,11 +218,11 @@ namespace Dynamicweb.Scheduling.MethodAddIn
                     var parameters = (Parameters ?? string.Empty).Split(new[] { "," }, StringSplitOptions.RemoveEmptyEntries);
                     try
                     {
-                        // The instance call needs a public parameterless constructor; static
-                        // classes and types without one throw here and fall through to the static
-                        // attempt below.
+                        // The instance call needs a public parameterless constructor and an instance
+                        // method; static classes, types without one and static methods throw here and
+                        // fall through to the static attempt below.
                         var instance = Activator.CreateInstance(type);
-                        returnObject = type.InvokeMember(Method, BindingFlags.InvokeMethod, null, instance, parameters);
+                        returnObject = type.InvokeMember(Method, BindingFlags.InvokeMethod | BindingFlags.Instance | BindingFlags.Public, null, instance, parameters);
                         result = true;
                     }
                     catch (Exception exInvokeMember)
@@ -230,8 +230,8 @@ namespace Dynamicweb.Scheduling.MethodAddIn
                         try
                         {
                             // Reached on any failure of the instance path, including an exception
-                            // thrown by the method itself, so a method that fails as an instance
-                            // call is run a second time as a static one.
+                            // thrown by the method itself; only static methods are called here, so
+                            // no method is run twice.
                             returnObject = AddInManager.InvokeStaticFunction(type, Method, parameters);
                             result = true;
                         }

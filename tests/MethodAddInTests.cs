@@ -40,7 +40,7 @@ namespace Dynamicweb.Scheduling.MethodAddIn.Tests
             Assert.Equal(new[] { "Greeter", "Maker" }, Keys(addIn.GetOptions("Class")));
 
             addIn.Class = "Greeter";
-            Assert.Equal(new[] { "Fail", "Join" }, Keys(addIn.GetOptions("Method")));
+            Assert.Equal(new[] { "Fail", "Flush", "Join" }, Keys(addIn.GetOptions("Method")));
 
             addIn.Namespace = "Samples.Tools";
             Assert.Equal(new[] { "Text" }, Keys(addIn.GetOptions("Class")));
@@ -67,6 +67,10 @@ namespace Dynamicweb.Scheduling.MethodAddIn.Tests
             Assert.Contains("InvokeMember error: System.Reflection.TargetInvocationException", log);
             Assert.Contains("boom", log);
             Assert.Contains("InvokeStaticFunction error: ", log);
+
+            // A static method that throws, on a class that can be created, runs once.
+            Assert.ThrowsAny<Exception>(() => NewTask("Greeter", "Flush", "").Run());
+            Assert.Equal(1, Samples.Shop.Greeter.Flushes);
         }
 
         private static MethodAddIn NewTask(string className, string method, string parameters)

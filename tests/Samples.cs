@@ -22,6 +22,14 @@ namespace Samples.Shop
             throw new InvalidOperationException("boom");
         }
 
+        public static int Flushes;
+
+        public static string Flush()
+        {
+            Flushes++;
+            throw new InvalidOperationException("flush");
+        }
+
         public int Count(int value)
         {
             return value;
