@@ -110,14 +110,13 @@ namespace Dynamicweb.Scheduling.MethodAddIn
 		}
 
         /// <summary>
-        /// The ".dll" suffix is cut so the load attempts get a bare assembly name; the suffix check
-        /// is case-sensitive.
+        /// The ".dll" suffix is cut, in any case, so the load attempts get a bare assembly name.
         /// </summary>
         private Assembly LoadAssembly(string assemblyName)
         {
             // Check first if extension is provided.
-            if (assemblyName.EndsWith(".dll"))
-                assemblyName = assemblyName.Substring(0, assemblyName.LastIndexOf(".dll"));
+            if (assemblyName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
+                assemblyName = assemblyName.Substring(0, assemblyName.LastIndexOf(".dll", StringComparison.OrdinalIgnoreCase));
             try
             {
                 // The bare name is treated as a path relative to the current directory; if that
