@@ -202,11 +202,11 @@ namespace Dynamicweb.Scheduling.MethodAddIn
             }
             else
             {
-                string classNamespace = $"{Namespace}.{Class}";
-                Type type = assembly.GetType(classNamespace);
+                string fullClassName = $"{Namespace}.{Class}";
+                Type type = assembly.GetType(fullClassName);
                 if (type == null)
                 {
-                    Logger.Info(string.Format("Type {0} not found in assembly {1}", classNamespace, Assembly));
+                    Logger.Info(string.Format("Type {0} not found in assembly {1}", fullClassName, Assembly));
                 }
                 else
                 {
